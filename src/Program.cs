@@ -32,7 +32,7 @@ namespace examples
         private const int ZBCR_PARAM_POINT_NULL = -10;
         private const int ZBCR_PARAM_INVALID = -11;
         private const int ZBCR_IMAGE_SIZE_WRONG = -12;
-        private const int ZBRC_FILE_NOT_FOUND = -13;
+        private const int ZBCR_FILE_NOT_FOUND = -13;
         private const int ZBCR_CRC_ERROR = -14;
         private const int ZBCR_BSP_ILLEGAL = -15;
         private const int ZBCR_OPEN_PER_DENIED = -30;
