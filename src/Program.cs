@@ -104,8 +104,7 @@ namespace examples
 
             bytebuff[len] = 0;
             Console.WriteLine("Decode data length({0}):", len);
-            string str = Encoding.ASCII.GetString(bytebuff);
-            Console.WriteLine(str);
+            Console.WriteLine(Encoding.ASCII.GetString(bytebuff));
 
         }
         static void Main(string[] args)
